@@ -376,7 +376,7 @@ namespace RenleTec
 
             switch (result)
             {
-                case UpdateResult.LauncherRestart:
+                case UpdateResult.Restart:
                     statusLine.Text = "Launcher updated - restarting...";
                     try { System.Diagnostics.Process.Start(System.Reflection.Assembly.GetExecutingAssembly().Location, autoPlay ? "--updated --play" : "--updated"); }
                     catch (Exception ex) { Log.Write("Could not restart the updated launcher: " + ex.Message); MessageBox.Show("The launcher was updated. Start MibeVio.exe again.", "mibevio.com", MessageBoxButtons.OK, MessageBoxIcon.Information); }
@@ -395,7 +395,7 @@ namespace RenleTec
                     NotifyIfBackground();
                     autoPlay = false;
                     break;
-                case UpdateResult.Offline:
+                case UpdateResult.LaunchOffline:
                     progress.Value = 1;
                     progressInfo.Text = "";
                     clientLine.Text = ClientText("v" + updater.Manifest.Version, "offline");

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.IO;
 using System.Net.Security;
@@ -17,6 +18,74 @@ using RenleTec;
 
 namespace RenleTec
 {
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main(string[] args)
+        {
+            bool play = Array.IndexOf(args, "--play") >= 0;        // the game client started us
+            bool updated = Array.IndexOf(args, "--updated") >= 0;  // a self-update just restarted us
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            string self = Assembly.GetExecutingAssembly().Location;
+            string root = Path.GetDirectoryName(self);
+            Settings.Load();
+            Log.Write("Launcher v" + 19 + " started" + (play ? " (--play)" : "") + (updated ? " (--updated)" : ""));
+
+            if (!File.Exists(Path.Combine(root, InstallForm.Marker)) && !File.Exists(Path.Combine(root, "system", "l2.exe")))
+            {
+                using (InstallForm install = new InstallForm(self))
+                {
+                    if (install.ShowDialog() != DialogResult.OK) return;
+                    if (!install.SameFolder)
+                    {
+                        ProcessStartInfo info = new ProcessStartInfo(Path.Combine(install.Target, "MibeVio.exe"));
+                        info.WorkingDirectory = install.Target;
+                        info.UseShellExecute = false;
+                        Process.Start(info);
+                        return;
+                    }
+                    root = install.Target;
+                }
+            }
+
+            // One launcher per game folder: a second one brings the first forward and leaves.
+            // After a self-update the old instance may still be closing: give it a few seconds.
+            bool created = true;
+            EventWaitHandle show = null;
+            for (int i = 0; i < (updated ? 50 : 1); i++)
+            {
+                try { show = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName(root), out created); }
+                catch (Exception e) { Log.Write("Single instance check unavailable: " + e.Message); break; }
+                if (created) break;
+                show.Dispose();
+                Thread.Sleep(200);
+            }
+            if (!created)
+            {
+                try { show = EventWaitHandle.OpenExisting(ShowEventName(root)); show.Set(); }
+                catch (Exception) { }
+                Log.Write("Another launcher runs from this folder: brought it forward");
+                return;
+            }
+            if (updated) Updater.TryDelete(self + ".old");
+            Application.Run(new MainForm(root, play));
+            GC.KeepAlive(show);
+        }
+
+        // The named event of the launcher that owns this game folder.
+        public static string ShowEventName(string root)
+        {
+            using (SHA256 s = SHA256.Create())
+                return "MibeVio.show." + BitConverter.ToString(s.ComputeHash(Encoding.UTF8.GetBytes(
+                    Path.GetFullPath(root).TrimEnd('\\', '/').ToLowerInvariant())), 0, 16).Replace("-", "");
+        }
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        public static extern bool SetForegroundWindow(IntPtr hwnd);
+    }
+
     // One login this device saved, with the token the server issued for it to this device.
     // A code asked with that token opens only the accounts this device saved.
     internal sealed class SavedAccount

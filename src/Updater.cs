@@ -19,7 +19,7 @@ namespace RenleTec {
     public sealed class Updater {
         private const int Workers = 4;
         private const int ManifestTimeoutMs = 10000;
-        private const string MetaPublicKey = "<RSAKeyValue><Modulus>s9FYdrfPj5D75hsTseJjuVFqUDbx2TnbZ8JsJBIkBLYRy5ZmCGUnrS4r9U9kbyHdIXxc3MWYJnU4ldTIOz5/BehljPy4VZ5Bb6LjytTIDBtk8/YRekTJIQ3q+X7JtqR6ZsCJqY3Oh7pkS3fA07JbK8kZ6wtMGlJyR1/kwBM5sf/A8T9g3osvayh1FtMQ5CySzvqIuxQMbZE91GeK8D3OETFmcmae0HRI7Y/a7bZF+kgrOZ0fve3k37LKIVuz4WaupiPPJ2GqCoLTFx0nBHZgPmK39VfVo37yEBLpYlBiIZaO+TgYdjn6gDa3iioz04G4kVYlSzKhs3NNJdn1kYIz1VQ9XUqRt/GpKkXNo5DfGckpd8Vlk7ZvZ8uyD8mYnuEI1iOLqT/Sl+0mh0iEBZbSw2pLZeBKxTGLXBdSWZ637PfSM3JdyB8tbYPpTRn3RTXddxUjYcJ2/JkNtL2eWzZ+9NAitfgUNholTWaBRkwoCDtVXGPiyYdIdHgmH8n9qSMd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        private static readonly string MetaPublicKey = "<RSAKeyValue><Modulus>s9FYdrfPj5D75hsTseJjuVFqUDbx2TnbZ8JsJBIkBLYRy5ZmCGUnrS4r9U9kbyHdIXxc3MWYJnU4ldTIOz5/BehljPy4VZ5Bb6LjytTIDBtk8/YRekTJIQ3q+X7JtqR6ZsCJqY3Oh7pkS3fA07JbK8kZ6wtMGlJyR1/kwBM5sf/A8T9g3osvayh1FtMQ5CySzvqIuxQMbZE91GeK8D3OETFmcmae0HRI7Y/a7bZF+kgrOZ0fve3k37LKIVuz4WaupiPPJ2GqCoLTFx0nBHZgPmK39VfVo37yEBLpYlBiIZaO+TgYdjn6gDa3iioz04G4kVYlSzKhs3NNJdn1kYIz1VQ9XUqRt/GpKkXNo5DfGckpd8Vlk7ZvZ8uyD8mYnuEI1iOLqT/Sl+0mh0iEBZbSw2pLZeBKxTGLXBdSWZ637PfSM3JdyB8tbYPpTRn3RTXddxUjYcJ2/JkNtL2eWzZ+9NAitfgUNholTWaBRkwoCDtVXGPiyYdIdHgmH8n9qSMd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         public delegate void StatusHandler(string line);
         public delegate void ProgressHandler(bool scanning, long done, long total, int fileIndex, int fileCount, string file, double bytesPerSecond);

@@ -127,6 +127,25 @@ namespace RenleTec
         }
     }
 
+    // The shell's taskbar button list (ITaskbarList3), as TaskbarProgress calls it.
+    [ComImport, Guid("ea1afb91-9e28-4b86-90e9-9e9f8a5eefaf"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface ITaskbarList3
+    {
+        void HrInit();
+        void AddTab(IntPtr hwnd);
+        void DeleteTab(IntPtr hwnd);
+        void ActivateTab(IntPtr hwnd);
+        void SetActiveAlt(IntPtr hwnd);
+        void MarkFullscreenWindow(IntPtr hwnd, [MarshalAs(UnmanagedType.Bool)] bool fullscreen);
+        void SetProgressValue(IntPtr hwnd, ulong completed, ulong total);
+        void SetProgressState(IntPtr hwnd, int state);
+    }
+
+    [ComImport, Guid("56fdf344-fd6d-11d0-958a-006097c9a090"), ClassInterface(ClassInterfaceType.None)]
+    internal class TaskbarListClass
+    {
+    }
+
     // A themed message box in the launcher's dark chrome, used in place of the
     // stock MessageBox.
     internal sealed class ThemedDialog : ChromeForm
