@@ -30,7 +30,7 @@ namespace RenleTec
             try
             {
                 if (File.Exists(path))
-                    foreach (string line in File.ReadAllLines(path, Encoding.UTF8))
+                    foreach (string line in File.ReadAllLines(path))
                     {
                         string[] part = line.Split('\t');
                         Entry e = new Entry();
@@ -78,7 +78,7 @@ namespace RenleTec
                 foreach (KeyValuePair<string, Entry> kv in entries)
                     sb.Append(kv.Key).Append('\t').Append(kv.Value.Size).Append('\t')
                       .Append(kv.Value.Ticks).Append('\t').Append(kv.Value.Sha256).Append('\n');
-            try { File.WriteAllText(path, sb.ToString(), Encoding.UTF8); }
+            try { File.WriteAllText(path, sb.ToString()); }
             catch (Exception e) { Log.Write("Hash cache not written: " + e.Message); }
         }
     }

@@ -36,9 +36,13 @@ namespace RenleTec
         public static int S(Control c, int v)
         {
             int dpi = 96;
-            try { dpi = c.DeviceDpi; } catch (Exception) { }
+            try { dpi = DeviceDpi(c); } catch (Exception) { }
             return (int)Math.Round(v * dpi / 96.0);
         }
+
+        // Its own method, so a framework without Control.DeviceDpi (Mono) fails inside S's try.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static int DeviceDpi(Control c) { return c.DeviceDpi; }
 
         // Scale factor of the surface being painted: 1f at 96 DPI, 1.25f at
         // 120 and 1.5f at 144.
