@@ -22,8 +22,14 @@ namespace MibeVio.Tests
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public static readonly string RealKey = (string)KeyField.GetValue(null);
 
+        private static readonly List<string> Made = new List<string>();
+
         static Env()
         {
+            // Every temporary folder goes when the tests end, the saved accounts file with them.
+            EventHandler clean = delegate { foreach (string d in Made) try { Directory.Delete(d, true); } catch (Exception) { } };
+            AppDomain.CurrentDomain.ProcessExit += clean;
+            AppDomain.CurrentDomain.DomainUnload += clean;
             // accounts.dat goes to LocalApplicationData, which Mono takes from XDG_DATA_HOME.
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp());
             Environment.SetEnvironmentVariable("L2_STANDIN_SECONDS", "3");
@@ -39,6 +45,7 @@ namespace MibeVio.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "mibevio-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
+            lock (Made) Made.Add(dir);
             return dir;
         }
 
