@@ -53,18 +53,17 @@ namespace RenleTec
             // After a self-update the old instance may still be closing: give it a few seconds.
             bool created = true;
             EventWaitHandle show = null;
-            for (int i = 0; i < (updated ? 50 : 1); i++)
+            for (int i = 0; i < 50; i++)
             {
                 try { show = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName(root), out created); }
                 catch (Exception e) { Log.Write("Single instance check unavailable: " + e.Message); break; }
-                if (created) break;
+                if (created || !updated || i == 49) break;
                 show.Dispose();
                 Thread.Sleep(200);
             }
             if (!created)
             {
-                try { show = EventWaitHandle.OpenExisting(ShowEventName(root)); show.Set(); }
-                catch (Exception) { }
+                show.Set();
                 Log.Write("Another launcher runs from this folder: brought it forward");
                 return;
             }
