@@ -15,7 +15,6 @@ namespace RenleTec
             req.UserAgent = "RenleTec/" + 19;
             req.Timeout = TimeoutMs;
             req.ReadWriteTimeout = TimeoutMs;
-            req.AutomaticDecompression = DecompressionMethods.None;
             return req;
         }
 
