@@ -20,7 +20,6 @@ namespace RenleTec
             BackColor = Theme.Bg;
             ForeColor = Theme.Text;
             Font = Theme.Body;
-            KeyPreview = true;
             Drag(this);
         }
 
