@@ -430,11 +430,9 @@ namespace RenleTec
             dd.Closed += (s, ev) =>
             {
                 if (ReferenceEquals(open, dd)) open = null;
-                // Dispose the drop-down after this handler has returned.
-                if (IsHandleCreated && !IsDisposed)
-                    BeginInvoke(new MethodInvoker(dd.Dispose));
-                else
-                    dd.Dispose();
+                // Not disposed: Mono's message loop keeps the closed list as its keyboard capture and
+                // reads its handle at the next click or key. Mono also leaves the focus in the hidden list.
+                Focus();
             };
             open = dd;
             dd.Show(this, new Point(0, Height - 1));

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -128,6 +130,14 @@ namespace MibeVio.Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        // Clicks the middle of an area of the control through the X server, as the player does (Debian's xdotool).
+        public static void Click(Control c, Rectangle area)
+        {
+            Point p = c.PointToScreen(new Point(area.X + area.Width / 2, area.Y + area.Height / 2));
+            using (Process x = Process.Start("xdotool", "mousemove " + p.X + " " + p.Y + " click 1"))
+                x.WaitForExit();
         }
 
         public static bool Wait(Func<bool> done, int seconds = 20)

@@ -170,12 +170,22 @@ namespace MibeVio.Tests
 
                 using (SettingsForm form = new SettingsForm(root))
                 {
-                    Assert.Equal("1280 x 720", ((DarkCombo)Env.Get(form, "windowSize")).SelectedItem);
+                    DarkCombo size = (DarkCombo)Env.Get(form, "windowSize");
+                    Assert.Equal("1280 x 720", size.SelectedItem);
                     ((FlatCheck)Env.Get(form, "closeOnPlay")).Checked = true;
-                    ((DarkCombo)Env.Get(form, "windowSize")).SelectedItem = "1920 x 1080";
                     ((FlatCheck)Env.Get(form, "fullScreen")).Checked = true;
-                    Env.Call(form, "Save");
-                    Assert.Equal(DialogResult.OK, form.DialogResult);
+                    form.Shown += delegate
+                    {
+                        // As the player does: the box, a row of its list, then SAVE, whose click the dialog's own loop takes.
+                        Env.Click(size, size.ClientRectangle);
+                        Assert.True(Env.Pump(() => Env.Get(size, "open") != null));
+                        ListBox rows = (ListBox)((ToolStripControlHost)((ToolStripDropDown)Env.Get(size, "open")).Items[0]).Control;
+                        Env.Click(rows, rows.GetItemRectangle(rows.Items.IndexOf("1920 x 1080")));
+                        Assert.True(Env.Pump(() => Env.Get(size, "open") == null && size.SelectedItem == "1920 x 1080"));
+                        foreach (Control c in form.Controls)
+                            if (c.Text == "SAVE") Env.Click(c, c.ClientRectangle);
+                    };
+                    Assert.Equal(DialogResult.OK, form.ShowDialog());
                 }
                 Settings.Load();
                 Assert.True(Settings.CloseOnPlay);
