@@ -1054,8 +1054,8 @@ namespace RenleTec
         {
             inTray = true;
             tray.Visible = true;
-            WindowState = FormWindowState.Minimized;
             ShowInTaskbar = false;
+            WindowState = FormWindowState.Minimized;
             if (!trayTipShown)
             {
                 trayTipShown = true;

@@ -135,8 +135,7 @@ namespace MibeVio.Tests
         // Clicks the middle of an area of the control through the X server, as the player does (Debian's xdotool).
         public static void Click(Control c, Rectangle area)
         {
-            Point p = c.PointToScreen(new Point(area.X + area.Width / 2, area.Y + area.Height / 2));
-            using (Process x = Process.Start("xdotool", "mousemove " + p.X + " " + p.Y + " click 1"))
+            using (Process x = Process.Start("xdotool", "mousemove --window " + c.Handle + " " + (area.X + area.Width / 2) + " " + (area.Y + area.Height / 2) + " click 1"))
                 x.WaitForExit();
         }
 

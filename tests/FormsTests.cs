@@ -133,6 +133,28 @@ namespace MibeVio.Tests
         }
 
         [Fact]
+        public void Closed_while_a_game_runs_the_launcher_waits_in_the_tray_and_quits_after_the_game()
+        {
+            StandInServer s = Env.Serve(Env.Game(), 1);
+            try
+            {
+                using (MainForm form = Open(Env.Temp(), false))
+                {
+                    Env.Call(form, "Play");
+                    Assert.True(Env.Pump(() => Status(form) == "Game started."));
+                    form.Close();
+                    Assert.True(Env.Pump(() => !(bool)Env.Get(form, "inTray") || GameSessions.Running == 0));
+                    Assert.True((bool)Env.Get(form, "inTray"));
+                    Assert.False(form.IsDisposed);
+                    Assert.Equal(FormWindowState.Minimized, form.WindowState);
+                    Assert.False(form.ShowInTaskbar);
+                    Assert.True(Env.Pump(() => form.IsDisposed));
+                }
+            }
+            finally { s.Stop(); }
+        }
+
+        [Fact]
         public void Started_with_play_the_launcher_updates_then_starts_the_game()
         {
             string root = Env.Temp();
