@@ -132,7 +132,8 @@ namespace MibeVio.Tests
             return true;
         }
 
-        // Clicks the middle of an area of the control through the X server, as the player does (Debian's xdotool).
+        // Clicks the middle of an area of the control through the X server, as the player does (Debian's xdotool);
+        // under Mono a control's Handle is its X window, wherever the window manager put it.
         public static void Click(Control c, Rectangle area)
         {
             using (Process x = Process.Start("xdotool", "mousemove --window " + c.Handle + " " + (area.X + area.Width / 2) + " " + (area.Y + area.Height / 2) + " click 1"))
