@@ -996,10 +996,6 @@ namespace RenleTec
                 if (!inTray && WindowState != FormWindowState.Minimized)
                     closeGameButton.Visible = Updater.GameIsRunning(root);
             };
-            Resize += delegate
-            {
-                if (inTray && WindowState != FormWindowState.Minimized) FromTray();   // double-click, or a keyboard shortcut
-            };
         }
 
         // Lets the player close running game windows.
@@ -1054,8 +1050,8 @@ namespace RenleTec
         {
             inTray = true;
             tray.Visible = true;
-            ShowInTaskbar = false;
             WindowState = FormWindowState.Minimized;
+            Hide();
             if (!trayTipShown)
             {
                 trayTipShown = true;
@@ -1067,7 +1063,7 @@ namespace RenleTec
         {
             if (!inTray) return;
             inTray = false;
-            ShowInTaskbar = true;
+            Show();
             WindowState = FormWindowState.Normal;
             tray.Visible = false;
             Activate();

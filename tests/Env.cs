@@ -140,6 +140,18 @@ namespace MibeVio.Tests
                 x.WaitForExit();
         }
 
+        // Whether the X server shows the window: hidden or minimized, it is not viewable (xwininfo, x11-utils).
+        public static bool Viewable(Control c)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("xwininfo", "-id " + c.Handle) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process x = Process.Start(info))
+            {
+                string state = x.StandardOutput.ReadToEnd();
+                x.WaitForExit();
+                return state.Contains("IsViewable");
+            }
+        }
+
         public static bool Wait(Func<bool> done, int seconds = 20)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);

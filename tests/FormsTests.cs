@@ -133,25 +133,41 @@ namespace MibeVio.Tests
         }
 
         [Fact]
-        public void Closed_while_a_game_runs_the_launcher_waits_in_the_tray_and_quits_after_the_game()
+        public void Closed_while_a_game_runs_the_launcher_waits_in_the_tray_comes_back_whole_and_quits_after_the_game()
         {
             StandInServer s = Env.Serve(Env.Game(), 1);
+            Environment.SetEnvironmentVariable("L2_STANDIN_SECONDS", "10");
             try
             {
+                Accounts.Load();
+                Assert.Null(Accounts.Add("hero", "sunrise1", "").Error);
                 using (MainForm form = Open(Env.Temp(), false))
                 {
                     Env.Call(form, "Play");
                     Assert.True(Env.Pump(() => Status(form) == "Game started."));
                     form.Close();
-                    Assert.True(Env.Pump(() => !(bool)Env.Get(form, "inTray") || GameSessions.Running == 0));
+                    Assert.False(Env.Pump(() => !(bool)Env.Get(form, "inTray"), 2));
+                    Assert.False(Env.Viewable(form));
+
+                    // Back through the tray menu's own item; the player clicks where hero's row shows, which unticks it.
+                    foreach (ToolStripItem item in ((NotifyIcon)Env.Get(form, "tray")).ContextMenuStrip.Items)
+                        if (item.Text == "Open launcher") item.PerformClick();
+                    Assert.True(Env.Pump(() => Env.Viewable(form)));
+                    Panel list = (Panel)Env.Get(form, "accountList");
+                    Env.Click(list, list.Controls[0].Bounds);
+                    Assert.True(Env.Pump(() => !Accounts.Find("hero").Ticked, 5));
+
+                    form.Close();
                     Assert.True((bool)Env.Get(form, "inTray"));
-                    Assert.False(form.IsDisposed);
-                    Assert.Equal(FormWindowState.Minimized, form.WindowState);
-                    Assert.False(form.ShowInTaskbar);
                     Assert.True(Env.Pump(() => form.IsDisposed));
                 }
             }
-            finally { s.Stop(); }
+            finally
+            {
+                Accounts.Remove("hero");
+                Environment.SetEnvironmentVariable("L2_STANDIN_SECONDS", "3");
+                s.Stop();
+            }
         }
 
         [Fact]
