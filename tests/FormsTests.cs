@@ -214,7 +214,8 @@ namespace MibeVio.Tests
                     ((FlatCheck)Env.Get(form, "fullScreen")).Checked = true;
                     form.Shown += delegate
                     {
-                        // As the player does: the box, a row of its list, then SAVE, whose click the dialog's own loop takes.
+                        // As the player does, once the dialog shows: the box, a row of its list, then SAVE, whose click the dialog's own loop takes.
+                        Assert.True(Env.Pump(() => Env.Viewable(form)));
                         Env.Click(size, size.ClientRectangle);
                         Assert.True(Env.Pump(() => Env.Get(size, "open") != null));
                         ListBox rows = (ListBox)((ToolStripControlHost)((ToolStripDropDown)Env.Get(size, "open")).Items[0]).Control;
