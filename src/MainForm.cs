@@ -380,6 +380,7 @@ namespace RenleTec
                     statusLine.Text = "Launcher updated - restarting...";
                     try { System.Diagnostics.Process.Start(System.Reflection.Assembly.GetExecutingAssembly().Location, autoPlay ? "--updated --play" : "--updated"); }
                     catch (Exception ex) { Log.Write("Could not restart the updated launcher: " + ex.Message); MessageBox.Show("The launcher was updated. Start MibeVio.exe again.", "mibevio.com", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+                    quitting = true;
                     Close();
                     break;
                 case UpdateResult.Cancelled:

@@ -381,6 +381,7 @@ namespace RenleTec
                 lock (Lock) List.Remove(a);
                 Save();
                 Log.Write("Saved account " + a.Login + " was revoked on the server: removed");
+                RaiseChanged();
             }
             Log.Write("Login code for " + a.Login + ": " + (g.Error ?? "ok"));
             return g;
