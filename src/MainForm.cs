@@ -57,7 +57,7 @@ namespace RenleTec
             this.root = root;
             this.autoPlay = autoPlay;
             Text = "mibevio.com";
-            ClientSize = new Size(1120, 560);
+            ClientSize = new Size(DesignWidth, 560);
             if (UiKit.AppIcon != null) Icon = UiKit.AppIcon;
 
             Accounts.Load();
@@ -324,7 +324,7 @@ namespace RenleTec
                 if (now - t0 < 3000 || rate <= 0 || total <= done) return "";
                 double left = (total - done) / rate;
                 if (left < 5) return "";
-                if (left > 3960 * 90) return "   calculating time left...";   // over 99 hours is noise
+                if (left > 99 * 3600) return "   calculating time left...";   // over 99 hours is noise
                 return "   about " + Span(left) + " left, done at " + DateTime.Now.AddSeconds(left).ToString("HH:mm");
             }
 
@@ -410,7 +410,7 @@ namespace RenleTec
                     progressInfo.Text = result == UpdateResult.Updated ? updater.Downloaded + " file(s) updated." : "";
                     clientLine.Text = ClientText("v" + updater.Manifest.Version, "latest");
                     SetState(State.Ready, "Client is up to date (v" + updater.Manifest.Version + ").");
-                    Updater.TryDelete(Path.Combine(root, "MibeVio.install"));
+                    Updater.TryDelete(Path.Combine(root, InstallForm.Marker));
                     if (result == UpdateResult.Updated) NotifyIfBackground();
                     if (AutoPlayNow()) break;
                     RegisterTicket();
