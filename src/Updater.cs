@@ -220,8 +220,8 @@ namespace RenleTec {
                             DownloadFile(f, delegate(long got) {
                                 long sum;
                                 lock (sh.Lock) { sh.Current[me] = got; sum = sh.Completed; for (int x = 0; x < sh.Current.Length; x++) sum += sh.Current[x]; }
-                                double eta = Math.Max(0.5, (DateTime.UtcNow - start).TotalSeconds);
-                                Report(false, sum, total, fileNo, todo.Count, f.Path, sum / eta);
+                                double elapsed = Math.Max(0.5, (DateTime.UtcNow - start).TotalSeconds);
+                                Report(false, sum, total, fileNo, todo.Count, f.Path, sum / elapsed);
                             });
                         } catch (Exception e) {
                             lock (sh.Lock) { if (sh.Error == null) sh.Error = e; }
@@ -256,18 +256,18 @@ namespace RenleTec {
             string local = Local(f.Path);
             string dir = Path.GetDirectoryName(local);
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-            string tmp = local + ".l2vpart", packed = local + ".l2vtmp";
+            string part = local + ".l2vpart", tmp = local + ".l2vtmp";
             Exception last = null;
             for (int attempt = 0; attempt < 5 && !cancel; attempt++) {
                 // After two failures on the primary source, fail over to the other sources when there are some.
                 string baseUrl = attempt < 2 || Settings.PatchBases.Count == 1 ? Source : Settings.PatchBases[(attempt - 1) % Settings.PatchBases.Count];
                 try {
-                    Fetch(baseUrl + "files/" + f.Sha256 + ".gz", tmp, f.Packed, progress);
-                    if (Unpack(tmp, packed, f)) { Place(packed, local, f.Path); TryDelete(tmp); cache.Put(local, f.Sha256); return; }
-                    TryDelete(tmp); last = new InvalidDataException("checksum mismatch");
+                    Fetch(baseUrl + "files/" + f.Sha256 + ".gz", part, f.Packed, progress);
+                    if (Unpack(part, tmp, f)) { Place(tmp, local, f.Path); TryDelete(part); cache.Put(local, f.Sha256); return; }
+                    TryDelete(part); last = new InvalidDataException("checksum mismatch");
                     Log.Write("Checksum mismatch, fetching again: " + f.Path);
-                } catch (OperationCanceledException) { TryDelete(packed); throw; } catch (UnauthorizedAccessException) { TryDelete(packed); throw; } catch (Exception e) {
-                    TryDelete(packed);
+                } catch (OperationCanceledException) { TryDelete(tmp); throw; } catch (UnauthorizedAccessException) { TryDelete(tmp); throw; } catch (Exception e) {
+                    TryDelete(tmp);
                     if (cancel) throw new OperationCanceledException();
                     last = e; Log.Write("Retry " + f.Path + " (" + e.Message + ")");
                     Thread.Sleep(1200 * (attempt + 1));
