@@ -753,10 +753,10 @@ namespace RenleTec
             }
             if (!anyServer) statusBox.Controls.Add(MakeLabel("No server listed.", 14, 44, 236, 20, Theme.Body, Theme.Muted));
 
-            int denied;
-            if (data.ContainsKey("maxWindows") && int.TryParse(Str(data, "maxWindows"), out denied) && denied >= 0 && denied != maxWindows)
+            int limit;
+            if (data.ContainsKey("maxWindows") && int.TryParse(Str(data, "maxWindows"), out limit) && limit >= 0 && limit != maxWindows)
             {
-                maxWindows = denied;       // server-side switch, no client release needed
+                maxWindows = limit;       // server-side switch, no client release needed
                 RefreshPlayCount();
             }
             checkedLine.Text = "Status updated " + DateTime.Now.ToString("HH:mm");
@@ -866,9 +866,9 @@ namespace RenleTec
             accountsLine.Font = Theme.Small;
             accountsLine.AutoEllipsis = true;
             accountsBox.Controls.Add(accountsLine);
-            LinkLabel social = MakeLink("Play without account", 14, 276, 200, Theme.Gold);
-            social.LinkClicked += delegate { Play(new List<string>()); };   // force: no accounts at all
-            accountsBox.Controls.Add(social);
+            LinkLabel withoutAccount = MakeLink("Play without account", 14, 276, 200, Theme.Gold);
+            withoutAccount.LinkClicked += delegate { Play(new List<string>()); };   // force: no accounts at all
+            accountsBox.Controls.Add(withoutAccount);
             RefreshAccounts();
         }
 
