@@ -470,10 +470,10 @@ namespace RenleTec
         /// </summary>
         public string Login = "", Sub = "";
         /// <summary>
-        /// disabledTick blocks only setting the check. An already-checked row can still be
+        /// tickLocked blocks only setting the check. An already-checked row can still be
         /// unchecked.
         /// </summary>
-        private bool isChecked, hover, overBin, disabledTick;
+        private bool isChecked, hover, overBin, tickLocked;
 
         public AccountRow()
         {
@@ -493,8 +493,8 @@ namespace RenleTec
 
         public bool TickLocked
         {
-            get { return disabledTick; }
-            set { disabledTick = value; Invalidate(); }
+            get { return tickLocked; }
+            set { tickLocked = value; Invalidate(); }
         }
 
         public event EventHandler RemoveClicked, CheckedChanged;
@@ -541,7 +541,7 @@ namespace RenleTec
         private void Toggle()
         {
             // Returning here also skips CheckedChanged, so a blocked attempt raises no event.
-            if (!isChecked && disabledTick) return;  // галка заблокирована — поставить нельзя
+            if (!isChecked && tickLocked) return;  // галка заблокирована — поставить нельзя
             Checked = !Checked;
             if (CheckedChanged != null) CheckedChanged(this, EventArgs.Empty);
         }
@@ -556,7 +556,7 @@ namespace RenleTec
                     g.FillRectangle(b, 0, 0, Width, Height);
             // Locked means unchecked with the tick blocked. A checked row with TickLocked set
             // still draws normally.
-            bool locked = !isChecked && disabledTick;
+            bool locked = !isChecked && tickLocked;
             {
                 int box = (int)(18 * k);
                 int gap = (int)(8 * k);
