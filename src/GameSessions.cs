@@ -99,7 +99,7 @@ namespace RenleTec
                 Log.Write("Game window " + pid + " closed by the player (Close game)");
                 return null;
             }
-            catch (System.InvalidOperationException) { return null; }
+            catch (InvalidOperationException) { return null; }
             catch (Exception e) { Log.Write("Close game " + pid + " failed: " + e.Message); return "Could not close the game window: " + e.Message; }
             finally
             {
@@ -292,12 +292,12 @@ namespace RenleTec
                 if (!Claims.TryGetValue(pid, out secret)) return "ERR none\n";
                 Claims.Remove(pid);
             }
-            new System.Threading.Thread(delegate()
+            new Thread(delegate()
             {
                 Accounts.Answer r = Accounts.Claim(secret);
                 if (r.Error == "none" || r.Error == "offline")
                 {
-                    System.Threading.Thread.Sleep(5000);
+                    Thread.Sleep(5000);
                     Accounts.Claim(secret);
                 }
             }) { IsBackground = true }.Start();
@@ -322,8 +322,8 @@ namespace RenleTec
             byte[] one = new byte[1];
             while (sb.Length < 64 && s.Read(one, 0, 1) == 1)
             {
-                if (one[0] == (byte)'\n') break;
-                if (one[0] != (byte)'\r') sb.Append((char)one[0]);
+                if (one[0] == '\n') break;
+                if (one[0] != '\r') sb.Append((char)one[0]);
             }
             return sb.ToString();
         }

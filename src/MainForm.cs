@@ -64,7 +64,7 @@ namespace RenleTec
             BuildTitleBar();
             BuildPanels();
             BuildAccounts();
-            Accounts.Changed += new Action(delegate() { Ui(delegate() { RefreshAccounts(); }); });
+            Accounts.Changed += delegate { Ui(delegate { RefreshAccounts(); }); };
             BuildBottom();
             BuildTray();
             WatchShowSignal(root);
@@ -378,7 +378,7 @@ namespace RenleTec
             {
                 case UpdateResult.Restart:
                     statusLine.Text = "Launcher updated - restarting...";
-                    try { System.Diagnostics.Process.Start(System.Reflection.Assembly.GetExecutingAssembly().Location, autoPlay ? "--updated --play" : "--updated"); }
+                    try { Process.Start(System.Reflection.Assembly.GetExecutingAssembly().Location, autoPlay ? "--updated --play" : "--updated"); }
                     catch (Exception ex) { Log.Write("Could not restart the updated launcher: " + ex.Message); MessageBox.Show("The launcher was updated. Start MibeVio.exe again.", "mibevio.com", MessageBoxButtons.OK, MessageBoxIcon.Information); }
                     quitting = true;
                     Close();
@@ -681,8 +681,7 @@ namespace RenleTec
                 try
                 {
                     string json = Encoding.UTF8.GetString(Http.GetBytes(Settings.Site + "/api/launcher"));
-                    object parsed = new JavaScriptSerializer().DeserializeObject(json);
-                    data = parsed as Dictionary<string, object>;
+                    data = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
                 }
                 catch (Exception ex) { Log.Write("News: " + ex.Message); }
                 Ui(delegate { ShowNews(data); });

@@ -14,7 +14,6 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using RenleTec;
 
 namespace RenleTec
 {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Reflection;
@@ -11,11 +12,11 @@ namespace RenleTec
     // rounded corners through DWM and taskbar flashing.
     internal static class UiKit
     {
-        private static System.Drawing.Icon appIcon;
+        private static Icon appIcon;
         private static bool appIconLoaded;
         // The window's own icon, taken from the executable, with a fallback so a
         // missing icon never breaks construction of every form.
-        public static System.Drawing.Icon AppIcon
+        public static Icon AppIcon
         {
             get
             {
@@ -24,8 +25,8 @@ namespace RenleTec
                     appIconLoaded = true;
                     try
                     {
-                        appIcon = System.Drawing.Icon.ExtractAssociatedIcon(
-                            System.Reflection.Assembly.GetExecutingAssembly().Location);
+                        appIcon = Icon.ExtractAssociatedIcon(
+                            Assembly.GetExecutingAssembly().Location);
                     }
                     catch (Exception) { }
                 }
@@ -318,7 +319,7 @@ namespace RenleTec
         private string selected;
         private bool hover;
         private ToolStripDropDown open;
-        public readonly System.Collections.Generic.List<string> Items = new System.Collections.Generic.List<string>();
+        public readonly List<string> Items = new List<string>();
 
         public DarkCombo()
         {
